@@ -9,7 +9,7 @@ using Pulumi.Kubernetes.Types.Inputs.Meta.V1;
 using Galtelix.Auth.Deploy.Resources.Development;
 using Galtelix.Auth.Deploy.Resources.Production;
 using Galtelix.Auth.Deploy.Resources.Staging;
-using Container = Pulumi.Kubernetes.Types.Inputs.Core.V1.Container;
+using Container = Pulumi.Kubernetes.Types.Inputs.Core.V1.ContainerArgs;
 
 internal class Program
 {

@@ -64,7 +64,8 @@ public static class DeployProductionResourcesV2
         };
 
         var service = KubernetesManager.CreateKubernetesService(resourceName, nameSpace, provider);
-        var aspDotNetDeployment = KubernetesManager.DeployToKubernetesCluster(nameSpace, provider, args, authAccessDatastoreProject, env: "-v2");
+        var aspDotNetDeployment = KubernetesManager.DeployToKubernetesCluster(nameSpace, provider, args, authAccessDatastoreProject, postFix: "-v2");
+        KubernetesManager.ConfigureDisruptionBudget(resourceName + "-pdb", resourceName, provider, nameSpace);
 
         return new Dictionary<string, object>
         {

@@ -10,9 +10,14 @@ namespace Galtelix.Auth.Deploy.Resources.Staging;
 
 public static class DeployStagingResourcesV2
 {
-    public static Dictionary<string, object?> Initialize(Pulumi.Config config)
+    public static Dictionary<string, object?> Initialize(Pulumi.Config config) => Initialize(config, "staging-auth-api", "-v2");
+
+    /// <summary>
+    /// Also deploys the develop stack, which reads the same settings but names its resources
+    /// differently and takes the secret layout of an empty postFix.
+    /// </summary>
+    internal static Dictionary<string, object?> Initialize(Pulumi.Config config, string resourceName, string postFix)
     {
-        const string resourceName = "staging-auth-api";
         // Reads the "gcp" namespace, so the key is "gcp:project"; Require throws when it is
         // missing.
         var gcloudConfig = new Pulumi.Config("gcp");
@@ -64,7 +69,8 @@ public static class DeployStagingResourcesV2
             NodeSelector = new InputMap<string> { { "iam.gke.io/gke-metadata-server-enabled", "true" } },
         };
         var service = KubernetesManager.CreateKubernetesService(resourceName, gkeNameSpace!, provider);
-        var deployment = KubernetesManager.DeployToKubernetesCluster(gkeNameSpace!, provider, deployArguments, authAccessDatastoreProject, "-v2");
+        var deployment = KubernetesManager.DeployToKubernetesCluster(gkeNameSpace!, provider, deployArguments, authAccessDatastoreProject, postFix);
+        KubernetesManager.ConfigureDisruptionBudget(resourceName + "-pdb", resourceName, provider, gkeNameSpace!);
 
         return new Dictionary<string, object?>
         {
