@@ -12,7 +12,7 @@ public static class DeployProductionResourcesV2
     public static Dictionary<string, object> Initialize(Config config)
     {
         var resourceName = "production-auth-api";
-        var projectName = new global::Pulumi.Config("gcp").Require("project");
+        var projectName = new Config("gcp").Require("project");
         // Get returns null for a missing key and the ! only silences the warning, so absent
         // settings surface later as null arguments rather than here.
         var imageVersion = config.Get("imageVersion")!;
@@ -33,12 +33,12 @@ public static class DeployProductionResourcesV2
 
         // The kubeconfig is read from another stack's output, so that stack must be deployed and
         // export "kubeConfigV2" first; RequireOutput fails the update if it is absent.
-        var kubeconfig = new StackReference(sharedPulumiInfrastructure, null).RequireOutput("kubeConfigV2")
+        var kubeconfig = new StackReference(sharedPulumiInfrastructure).RequireOutput("kubeConfigV2")
             .Apply(v => v.ToString());
 
         // An explicit provider keeps these resources on the shared cluster instead of the ambient
         // kubeconfig of the machine running Pulumi.
-        var provider = new global::Pulumi.Kubernetes.Provider("k8s", new global::Pulumi.Kubernetes.ProviderArgs()
+        var provider = new Provider("k8s", new ProviderArgs()
         {
             KubeConfig = kubeconfig
         });

@@ -26,8 +26,7 @@ public static class KubernetesManager
   /// </summary>
   public static Service CreateKubernetesService(string resourceName, string gkeNameSpace, Provider kubernetesProvider)
   {
-    string appName = "galtelix-auth-svc-deployment";
-    var serviceResource = new Service(appName, new ServiceArgs
+    return new Service("galtelix-auth-svc-deployment", new ServiceArgs
         {
           Metadata = new ObjectMetaArgs
           {
@@ -53,7 +52,6 @@ public static class KubernetesManager
           }
         },
         new CustomResourceOptions { Provider = kubernetesProvider });
-    return serviceResource;
   }
 
   /// <summary>
@@ -62,10 +60,9 @@ public static class KubernetesManager
   public static void ConfigureDisruptionBudget(string name, string appName, Provider provider
       , string gkeNamespace)
   {
-    string podDisruptionBudgetResourceName = name;
     // MinAvailable equals Replicas, so voluntary evictions such as node drains are refused while
     // the count is at six.
-    var budget = new PodDisruptionBudget(podDisruptionBudgetResourceName, new PodDisruptionBudgetArgs
+    new PodDisruptionBudget(name, new PodDisruptionBudgetArgs
     {
       Metadata = new ObjectMetaArgs
       {
@@ -93,10 +90,9 @@ public static class KubernetesManager
   public static Deployment DeployToKubernetesCluster(string gkeNameSpace, Provider kubernetesProvider
       , DeployArguments args, string authAccessDatastoreProject, string postFix = "")
   {
-    string appName = "galtelix-auth-deployment";
     // The Pulumi logical name is fixed, so one deployment per stack; the cluster name comes from
     // args.ResourceName.
-    return new Deployment(appName, new DeploymentArgs
+    return new Deployment("galtelix-auth-deployment", new DeploymentArgs
     {
       Metadata = new ObjectMetaArgs
       {
