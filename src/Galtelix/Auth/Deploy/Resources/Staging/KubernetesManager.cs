@@ -22,7 +22,7 @@ namespace Galtelix.Auth.Deploy.Resources.Staging
 		{
 			// The Pulumi logical name is fixed, so only one such Service can exist per stack. The
 			// Kubernetes name comes from resourceName.
-			var authSvc = new Service("galtelix-auth-svc-deployment",
+			return new Service("galtelix-auth-svc-deployment",
 				new ServiceArgs
 				{
 					Metadata = new ObjectMetaArgs { Name = $"{resourceName}-svc", Namespace = gkeNameSpace },
@@ -43,7 +43,6 @@ namespace Galtelix.Auth.Deploy.Resources.Staging
 					},
 				},
 				new CustomResourceOptions { Provider = kubernetesProvider });
-			return authSvc;
 		}
 		public static void ConfigureDisruptionBudget(string name, string appName, K8s.Provider provider, string gkeNamespace)
 		{
@@ -73,10 +72,10 @@ namespace Galtelix.Auth.Deploy.Resources.Staging
 		{
 			// The logical name is fixed here as well. postFix only varies the secret names, not
 			// this resource.
-			var deployment = new K8s.Apps.V1.Deployment("galtelix-auth-deployment",
+			return new K8s.Apps.V1.Deployment("galtelix-auth-deployment",
 				new DeploymentArgs
 				{
-					Metadata = new Pulumi.Kubernetes.Types.Inputs.Meta.V1.ObjectMetaArgs
+					Metadata = new ObjectMetaArgs
 					{
 						Name = args.ResourceName,
 						Namespace = gkeNameSpace
@@ -190,14 +189,12 @@ namespace Galtelix.Auth.Deploy.Resources.Staging
 						},
 					},
 				}, new CustomResourceOptions { Provider = kubernetesProvider });
-
-			return deployment;
 		}
 
 		private static InputList<EnvVarArgs> CreateEnvVars(DeployArguments args, string postFix, string authAccessDatastoreProject)
 		{
 			var values = new InputList<EnvVarArgs>();
-			values.Add(new EnvVarArgs { Name = "ASPNETCORE_URLS", Value = $"http://0.0.0.0:6001" });
+			values.Add(new EnvVarArgs { Name = "ASPNETCORE_URLS", Value = "http://0.0.0.0:6001" });
 			values.Add(new EnvVarArgs { Name = "ASPNETCORE_ENVIRONMENT", Value = "Production" });
 			// Null settings become empty strings, so the variable is always defined in the
 			// container.
