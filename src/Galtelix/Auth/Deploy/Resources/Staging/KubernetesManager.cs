@@ -281,25 +281,25 @@ namespace Galtelix.Auth.Deploy.Resources.Staging
 
 		private static InputList<VolumeMountArgs> CreateVolumeMounts(DeployArguments args, string postFix)
 		{
-			var volumes = new InputList<VolumeMountArgs>();
-			volumes.Add(new VolumeMountArgs
+			var volumeMounts = new InputList<VolumeMountArgs>();
+			volumeMounts.Add(new VolumeMountArgs
 			{
 				Name = "migration-client-secret-volume",
 				MountPath = "/etc/migration-client-secret"
 			});
-			volumes.Add(new VolumeMountArgs
+			volumeMounts.Add(new VolumeMountArgs
 			{
 				Name = "admin-secret-volume",
 				MountPath = "/etc/admin-secret"
 			});
-			volumes.Add(new VolumeMountArgs
+			volumeMounts.Add(new VolumeMountArgs
 			{
 				Name = "secret-volume",
 				MountPath = "/etc/secret",
 				ReadOnly = true
 			});
 
-			return volumes;
+			return volumeMounts;
 		}
 
 		private static InputList<VolumeArgs> CreateVolumes(DeployArguments args, string postFix)
