@@ -145,20 +145,20 @@ public static class KubernetesManager
             {
               new ContainerArgs
               {
-                // Always re-pulls the image tag on every pod start, so a re-pushed ImageVersion is
-                // picked up on restart.
                 Name = args.ResourceName,
                 Image = $"{args.ArtifactRegistry}/{args.ImageName}:{args.ImageVersion}",
+                // Always re-pulls the image tag on every pod start, so a re-pushed ImageVersion is
+                // picked up on restart.
                 ImagePullPolicy = "Always",
                 Ports =
                 {
                   new ContainerPortArgs
                   {
-                    // CPU request equals the limit but memory does not (256Mi against 512Mi), so
-                    // pods stay in the Burstable QoS class.
                     ContainerPortValue = 6001
                   }
                 },
+                // CPU request equals the limit but memory does not (256Mi against 512Mi), so
+                // pods stay in the Burstable QoS class.
                 Resources = new ResourceRequirementsArgs
                 {
                   Requests =
@@ -284,8 +284,6 @@ public static class KubernetesManager
       {
           new EnvVarArgs
           {
-            // Only this branch sets GOOGLE_APPLICATION_CREDENTIALS, pointing into the /etc/secret
-            // mount.
             Name = "ADMIN_SECRET",
             ValueFrom = new EnvVarSourceArgs
             {
@@ -322,6 +320,8 @@ public static class KubernetesManager
           },
           new EnvVarArgs
           {
+            // Only this branch sets GOOGLE_APPLICATION_CREDENTIALS, pointing into the /etc/secret
+            // mount.
             Name = "GOOGLE_APPLICATION_CREDENTIALS",
             Value = "/etc/secret/service_account.json"
           }
@@ -422,11 +422,11 @@ public static class KubernetesManager
       {
           new VolumeArgs
           {
-            // 420 is decimal for octal 0644, so files are owner-writable and world-readable.
             Name = "secret-volume",
             Secret = new SecretVolumeSourceArgs
             {
               SecretName = "production-gke-srv-account",
+              // 420 is decimal for octal 0644, so files are owner-writable and world-readable.
               DefaultMode = 420
             }
           },
